@@ -109,7 +109,8 @@ namespace Torritix.Services.PHome.Setting
             }
             finally
             {
-                Marshal.ZeroFreeBSTR(bstr1);
+                if (bstr1 != IntPtr.Zero)
+                    Marshal.ZeroFreeBSTR(bstr1);
             }
         }
 
@@ -135,7 +136,8 @@ namespace Torritix.Services.PHome.Setting
             }
             finally
             {
-                Marshal.ZeroFreeBSTR(bstr1);
+                if (bstr1 != IntPtr.Zero)
+                    Marshal.ZeroFreeBSTR(bstr1);
             }
         }
         /// <summary>
