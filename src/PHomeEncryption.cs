@@ -141,15 +141,14 @@ namespace Torritix.Services.PHome.Setting
             }
         }
         /// <summary>
-        /// Initializes the entropy from stored data or creates and stores a new one.
+        /// Initializes the entropy from stored data or, when there is none or it cannot be unprotected, creates and stores a new one.
         /// </summary>
         /// <param name="data01"></param>
         private void initKey1(byte[] data01)
         {
             byte[] cp_GuidTK;
-            if (data01 != null && data01.Length > 0)
+            if (data01 != null && data01.Length > 0 && (cp_GuidTK = decryptDataUsingDPAPI(data01, null)) != null)
             {
-                cp_GuidTK = decryptDataUsingDPAPI(data01, null);
                 additionalEntropy = buildSecureString(cp_GuidTK);
                 Array.Clear(cp_GuidTK, 0, cp_GuidTK.Length);
                 cp_GuidTK = null;

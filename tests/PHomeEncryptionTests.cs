@@ -40,6 +40,11 @@ namespace Torritix.Services.PHome.Setting.Tests
             PHomeEncryption encryption = PHomeEncryption.getInstance(Settings.DATA01, null);
 
             Assert.Equal(Plain, encryption.decryptData(encryption.encryptData(Plain)));
+
+            // Stored entropy that cannot be unprotected (corrupted, or from another machine) is replaced by a new one.
+            Settings.DATA01 = Plain;
+            encryption = PHomeEncryption.getInstance(Settings.DATA01, null);
+            Assert.StartsWith("PLACEHOLDER", Encoding.UTF8.GetString(encryption.decryptData(Settings.DATA01)));
         }
 
         [Fact]
