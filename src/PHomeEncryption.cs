@@ -257,10 +257,11 @@ namespace Torritix.Services.PHome.Setting
 
         private byte[] Encrypt(byte[] data)
         {
-            AesCryptoServiceProvider acsp = new AesCryptoServiceProvider();
+            using (AesCryptoServiceProvider acsp = new AesCryptoServiceProvider())
+            using (ICryptoTransform encryptor = acsp.CreateEncryptor(Key(), Vector()))
             using (MemoryStream ms = new MemoryStream())
             {
-                using (CryptoStream cs = new CryptoStream(ms, acsp.CreateEncryptor(Key(), Vector()), CryptoStreamMode.Write))
+                using (CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
                 {
                     cs.Write(data, 0, data.Length);
                     cs.FlushFinalBlock();
@@ -272,14 +273,17 @@ namespace Torritix.Services.PHome.Setting
 
         private byte[] Decrypt(byte[] encrypted)
         {
-            AesCryptoServiceProvider acsp = new AesCryptoServiceProvider();
+            using (AesCryptoServiceProvider acsp = new AesCryptoServiceProvider())
+            using (ICryptoTransform decryptor = acsp.CreateDecryptor(Key(), Vector()))
             using (MemoryStream ms = new MemoryStream(encrypted))
             {
-                using (CryptoStream cs = new CryptoStream(ms, acsp.CreateDecryptor(Key(), Vector()), CryptoStreamMode.Read))
+                using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
                 {
                     int DataLen = encrypted.Length;
                     byte[] decdata = new byte[DataLen];
-                    int i = cs.Read(decdata, 0, decdata.Length);
+                    int i = 0, n;
+                    while ((n = cs.Read(decdata, i, decdata.Length - i)) > 0)
+                        i += n;
                     if (i < DataLen)
                     {
                         byte[] decdataPadding = new byte[i];
@@ -315,7 +319,7 @@ namespace Torritix.Services.PHome.Setting
 
                 Byte[] Dacryptedvalue = this.decryptData(decrptData);
 
-                returnValue = Encoding.UTF8.GetString(Dacryptedvalue);
+                returnValue = Dacryptedvalue == null ? null : Encoding.UTF8.GetString(Dacryptedvalue);
             }
             return returnValue;
         }
