@@ -28,7 +28,7 @@ namespace Torritix.Services.PHome.Setting
         {
             lock (_locker)
             {
-                PHomeEncDecProcessor.initKey1(data01);
+                PHomeEncDecProcessor.initEntropy(data01);
             }
             return PHomeEncDecProcessor;
         }
@@ -89,13 +89,13 @@ namespace Torritix.Services.PHome.Setting
         {
             if (data == null || data.Length <= 0)
                 return null;
-            IntPtr bstr1 = IntPtr.Zero;
+            IntPtr bstr = IntPtr.Zero;
             try
             {
                 if (appEntropy != null)
                 {
-                    bstr1 = Marshal.SecureStringToBSTR(appEntropy);
-                    string str = Marshal.PtrToStringBSTR(bstr1);
+                    bstr = Marshal.SecureStringToBSTR(appEntropy);
+                    string str = Marshal.PtrToStringBSTR(bstr);
                     return ProtectedData.Protect(data, Encoding.UTF8.GetBytes(str), DataProtectionScope.LocalMachine);
                 }
                 else
@@ -109,20 +109,20 @@ namespace Torritix.Services.PHome.Setting
             }
             finally
             {
-                if (bstr1 != IntPtr.Zero)
-                    Marshal.ZeroFreeBSTR(bstr1);
+                if (bstr != IntPtr.Zero)
+                    Marshal.ZeroFreeBSTR(bstr);
             }
         }
 
         private byte[] decryptDataUsingDPAPI(byte[] data, SecureString appEntropy)
         {
-            IntPtr bstr1 = IntPtr.Zero;
+            IntPtr bstr = IntPtr.Zero;
             try
             {
                 if (appEntropy != null)
                 {
-                    bstr1 = Marshal.SecureStringToBSTR(appEntropy);
-                    string str = Marshal.PtrToStringBSTR(bstr1);
+                    bstr = Marshal.SecureStringToBSTR(appEntropy);
+                    string str = Marshal.PtrToStringBSTR(bstr);
                     return ProtectedData.Unprotect(data, Encoding.UTF8.GetBytes(str), DataProtectionScope.LocalMachine);
                 }
                 else
@@ -136,48 +136,48 @@ namespace Torritix.Services.PHome.Setting
             }
             finally
             {
-                if (bstr1 != IntPtr.Zero)
-                    Marshal.ZeroFreeBSTR(bstr1);
+                if (bstr != IntPtr.Zero)
+                    Marshal.ZeroFreeBSTR(bstr);
             }
         }
         /// <summary>
         /// Initializes the entropy from stored data or, when there is none or it cannot be unprotected, creates and stores a new one.
         /// </summary>
         /// <param name="data01"></param>
-        private void initKey1(byte[] data01)
+        private void initEntropy(byte[] data01)
         {
-            byte[] cp_GuidTK;
-            if (data01 != null && data01.Length > 0 && (cp_GuidTK = decryptDataUsingDPAPI(data01, null)) != null)
+            byte[] storedEntropy;
+            if (data01 != null && data01.Length > 0 && (storedEntropy = decryptDataUsingDPAPI(data01, null)) != null)
             {
-                additionalEntropy = buildSecureString(cp_GuidTK);
-                Array.Clear(cp_GuidTK, 0, cp_GuidTK.Length);
-                cp_GuidTK = null;
+                additionalEntropy = buildSecureString(storedEntropy);
+                Array.Clear(storedEntropy, 0, storedEntropy.Length);
+                storedEntropy = null;
             }
             else
             {
                 additionalEntropy = new SecureString();
-                char[] constChar = new Char[] { 'P', 'L', 'A', 'C', 'E', 'H', 'O', 'L', 'D', 'E', 'R' };
-                char[] cp_RandomValue = genRandomValue();
+                char[] entropyPrefix = new Char[] { 'P', 'L', 'A', 'C', 'E', 'H', 'O', 'L', 'D', 'E', 'R' };
+                char[] randomValue = genRandomValue();
 
-                char[] cp_entropy = new char[constChar.Length + cp_RandomValue.Length];
-                Buffer.BlockCopy(constChar, 0, cp_entropy, 0, (constChar.Length) * 2);
-                Buffer.BlockCopy(cp_RandomValue, 0, cp_entropy, constChar.Length * 2, cp_RandomValue.Length * 2);
-                foreach (char chValue in cp_entropy)
+                char[] entropy = new char[entropyPrefix.Length + randomValue.Length];
+                Buffer.BlockCopy(entropyPrefix, 0, entropy, 0, (entropyPrefix.Length) * 2);
+                Buffer.BlockCopy(randomValue, 0, entropy, entropyPrefix.Length * 2, randomValue.Length * 2);
+                foreach (char chValue in entropy)
                 {
                     additionalEntropy.AppendChar(chValue);
                 }
 
-                byte[] tempEntropy = encryptDataUsingDPAPI(Encoding.UTF8.GetBytes(cp_entropy), null);
-                Settings.DATA01 = tempEntropy;
+                byte[] protectedEntropy = encryptDataUsingDPAPI(Encoding.UTF8.GetBytes(entropy), null);
+                Settings.DATA01 = protectedEntropy;
 
-                Array.Clear(cp_RandomValue, 0, cp_RandomValue.Length);
-                cp_RandomValue = null;
-                Array.Clear(constChar, 0, constChar.Length);
-                constChar = null;
-                Array.Clear(cp_entropy, 0, cp_entropy.Length);
-                cp_entropy = null;
-                Array.Clear(tempEntropy, 0, tempEntropy.Length);
-                tempEntropy = null;
+                Array.Clear(randomValue, 0, randomValue.Length);
+                randomValue = null;
+                Array.Clear(entropyPrefix, 0, entropyPrefix.Length);
+                entropyPrefix = null;
+                Array.Clear(entropy, 0, entropy.Length);
+                entropy = null;
+                Array.Clear(protectedEntropy, 0, protectedEntropy.Length);
+                protectedEntropy = null;
             }
         }
         /// <summary>
@@ -186,48 +186,48 @@ namespace Torritix.Services.PHome.Setting
         /// <returns></returns>
         private char[] genRandomValue()
         {
-            char[] genchRandom = null;
+            char[] randomValue = null;
             try
             {
-                using (RegistryKey Key1 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography", false))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography", false))
                 {
-                    Key1.GetValueNames();
-                    if (Key1 != null)
+                    key.GetValueNames();
+                    if (key != null)
                     {
-                        byte[] genbtRandomValue = Encoding.UTF8.GetBytes((string)Key1.GetValue("MachineGuid"));
+                        byte[] guidBytes = Encoding.UTF8.GetBytes((string)key.GetValue("MachineGuid"));
 
-                        if (genbtRandomValue != null || genbtRandomValue.Length > 0)
+                        if (guidBytes != null || guidBytes.Length > 0)
                         {
-                            genchRandom = Encoding.UTF8.GetString(genbtRandomValue).ToCharArray();
+                            randomValue = Encoding.UTF8.GetString(guidBytes).ToCharArray();
                         }
                     }
-                    else//Key1 == null
+                    else//key == null
                     {
                         DateTime dt = DateTime.Now;
-                        genchRandom = dt.ToString().ToCharArray();
+                        randomValue = dt.ToString().ToCharArray();
                     }
-                    Key1.Dispose();
+                    key.Dispose();
                 }
             }
             catch
             {
-                genchRandom = DateTime.Now.ToString().ToCharArray();
+                randomValue = DateTime.Now.ToString().ToCharArray();
             }
 
-            return genchRandom;
+            return randomValue;
         }
 
         private SecureString buildSecureString(byte[] entropy)
         {
-            char[] copy_Char1 = Encoding.UTF8.GetString(entropy).ToCharArray();
+            char[] chars = Encoding.UTF8.GetString(entropy).ToCharArray();
             SecureString str = new SecureString();
-            foreach (char chValue in copy_Char1)
+            foreach (char chValue in chars)
             {
                 str.AppendChar(chValue);
             }
             Array.Clear(entropy, 0, entropy.Length);
-            Array.Clear(copy_Char1, 0, copy_Char1.Length);
-            copy_Char1 = null;
+            Array.Clear(chars, 0, chars.Length);
+            chars = null;
             entropy = null;
             return str;
         }
@@ -257,8 +257,8 @@ namespace Torritix.Services.PHome.Setting
 
         private byte[] Encrypt(byte[] data)
         {
-            using (AesCryptoServiceProvider acsp = new AesCryptoServiceProvider())
-            using (ICryptoTransform encryptor = acsp.CreateEncryptor(Key(), Vector()))
+            using (AesCryptoServiceProvider aes = new AesCryptoServiceProvider())
+            using (ICryptoTransform encryptor = aes.CreateEncryptor(Key(), Vector()))
             using (MemoryStream ms = new MemoryStream())
             {
                 using (CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
@@ -273,24 +273,24 @@ namespace Torritix.Services.PHome.Setting
 
         private byte[] Decrypt(byte[] encrypted)
         {
-            using (AesCryptoServiceProvider acsp = new AesCryptoServiceProvider())
-            using (ICryptoTransform decryptor = acsp.CreateDecryptor(Key(), Vector()))
+            using (AesCryptoServiceProvider aes = new AesCryptoServiceProvider())
+            using (ICryptoTransform decryptor = aes.CreateDecryptor(Key(), Vector()))
             using (MemoryStream ms = new MemoryStream(encrypted))
             {
                 using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
                 {
                     int DataLen = encrypted.Length;
-                    byte[] decdata = new byte[DataLen];
+                    byte[] decrypted = new byte[DataLen];
                     int i = 0, n;
-                    while ((n = cs.Read(decdata, i, decdata.Length - i)) > 0)
+                    while ((n = cs.Read(decrypted, i, decrypted.Length - i)) > 0)
                         i += n;
                     if (i < DataLen)
                     {
-                        byte[] decdataPadding = new byte[i];
-                        Buffer.BlockCopy(decdata, 0, decdataPadding, 0, i);
-                        return decdataPadding;
+                        byte[] unpadded = new byte[i];
+                        Buffer.BlockCopy(decrypted, 0, unpadded, 0, i);
+                        return unpadded;
                     }
-                    return decdata;
+                    return decrypted;
                 }
             }
         }
@@ -301,9 +301,9 @@ namespace Torritix.Services.PHome.Setting
 
             if (!string.IsNullOrEmpty(valueToEncrypt))
             {
-                byte[] encrptData = Encoding.UTF8.GetBytes(valueToEncrypt);
+                byte[] dataToEncrypt = Encoding.UTF8.GetBytes(valueToEncrypt);
 
-                byte[] encryptedValue = this.encryptData(encrptData);
+                byte[] encryptedValue = this.encryptData(dataToEncrypt);
                 returnValue = Convert.ToBase64String(encryptedValue, 0, encryptedValue.Length);
             }
             return returnValue;
@@ -315,11 +315,11 @@ namespace Torritix.Services.PHome.Setting
 
             if (valueToDecrypt != null && !"".Equals(valueToDecrypt))
             {
-                Byte[] decrptData = Convert.FromBase64String(valueToDecrypt);
+                Byte[] dataToDecrypt = Convert.FromBase64String(valueToDecrypt);
 
-                Byte[] Dacryptedvalue = this.decryptData(decrptData);
+                Byte[] decryptedValue = this.decryptData(dataToDecrypt);
 
-                returnValue = Dacryptedvalue == null ? null : Encoding.UTF8.GetString(Dacryptedvalue);
+                returnValue = decryptedValue == null ? null : Encoding.UTF8.GetString(decryptedValue);
             }
             return returnValue;
         }
