@@ -160,8 +160,8 @@ namespace Torritix.Services.PHome.Setting
                 char[] randomValue = genRandomValue();
 
                 char[] entropy = new char[entropyPrefix.Length + randomValue.Length];
-                Buffer.BlockCopy(entropyPrefix, 0, entropy, 0, (entropyPrefix.Length) * 2);
-                Buffer.BlockCopy(randomValue, 0, entropy, entropyPrefix.Length * 2, randomValue.Length * 2);
+                Buffer.BlockCopy(entropyPrefix, 0, entropy, 0, entropyPrefix.Length * sizeof(char));
+                Buffer.BlockCopy(randomValue, 0, entropy, entropyPrefix.Length * sizeof(char), randomValue.Length * sizeof(char));
                 foreach (char chValue in entropy)
                 {
                     additionalEntropy.AppendChar(chValue);
@@ -247,12 +247,12 @@ namespace Torritix.Services.PHome.Setting
 
         private byte[] Key()
         {
-            return ASCIIEncoding.Default.GetBytes(m_AESKey.PadRight(16, '0'));
+            return Encoding.Default.GetBytes(m_AESKey.PadRight(16, '0'));
         }
 
         private byte[] Vector()
         {
-            return ASCIIEncoding.Default.GetBytes(m_AESKey.PadRight(16, '0'));
+            return Encoding.Default.GetBytes(m_AESKey.PadRight(16, '0'));
         }
 
         private byte[] Encrypt(byte[] data)
@@ -313,7 +313,7 @@ namespace Torritix.Services.PHome.Setting
         {
             String returnValue = string.Empty;
 
-            if (valueToDecrypt != null && !"".Equals(valueToDecrypt))
+            if (!string.IsNullOrEmpty(valueToDecrypt))
             {
                 Byte[] dataToDecrypt = Convert.FromBase64String(valueToDecrypt);
 
