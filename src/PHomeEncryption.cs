@@ -191,7 +191,6 @@ namespace Torritix.Services.PHome.Setting
             {
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography", false))
                 {
-                    key.GetValueNames();
                     if (key != null)
                     {
                         byte[] guidBytes = Encoding.UTF8.GetBytes((string)key.GetValue("MachineGuid"));
@@ -206,7 +205,6 @@ namespace Torritix.Services.PHome.Setting
                         DateTime dt = DateTime.Now;
                         randomValue = dt.ToString().ToCharArray();
                     }
-                    key.Dispose();
                 }
             }
             catch
@@ -240,9 +238,7 @@ namespace Torritix.Services.PHome.Setting
         /// <returns></returns>
         public byte[] upgradeData(byte[] dataToBeUpgraded)
         {
-            byte[] dataToBeDecrypted = Decrypt(dataToBeUpgraded);
-            byte[] dataToBeEncrypted = encryptData(dataToBeDecrypted);
-            return dataToBeEncrypted;
+            return encryptData(Decrypt(dataToBeUpgraded));
         }
 
         private byte[] Key()
@@ -265,8 +261,7 @@ namespace Torritix.Services.PHome.Setting
                 {
                     cs.Write(data, 0, data.Length);
                     cs.FlushFinalBlock();
-                    byte[] encrypted = ms.ToArray();
-                    return encrypted;
+                    return ms.ToArray();
                 }
             }
         }
@@ -279,12 +274,11 @@ namespace Torritix.Services.PHome.Setting
             {
                 using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
                 {
-                    int DataLen = encrypted.Length;
-                    byte[] decrypted = new byte[DataLen];
+                    byte[] decrypted = new byte[encrypted.Length];
                     int i = 0, n;
                     while ((n = cs.Read(decrypted, i, decrypted.Length - i)) > 0)
                         i += n;
-                    if (i < DataLen)
+                    if (i < decrypted.Length)
                     {
                         byte[] unpadded = new byte[i];
                         Buffer.BlockCopy(decrypted, 0, unpadded, 0, i);
