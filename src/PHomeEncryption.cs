@@ -202,8 +202,7 @@ namespace Torritix.Services.PHome.Setting
                     }
                     else//key == null
                     {
-                        DateTime dt = DateTime.Now;
-                        randomValue = dt.ToString().ToCharArray();
+                        randomValue = DateTime.Now.ToString().ToCharArray();
                     }
                 }
             }
